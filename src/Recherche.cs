@@ -34,10 +34,9 @@ internal static class Internet
     public static readonly HttpClient Client = Creer();
     private static HttpClient Creer()
     {
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             MaxConnectionsPerServer = 6
         };
         return new HttpClient(handler)
@@ -61,9 +60,9 @@ internal static class Internet
         using var r = await Client.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
         // A 429 is raised as its own exception so callers can pause the source instead of treating
         // it as a plain failure.
-        if (r.StatusCode == System.Net.HttpStatusCode.TooManyRequests) throw new TropDeDemandesException();
+        if (r.StatusCode == (System.Net.HttpStatusCode)429) throw new TropDeDemandesException();
         r.EnsureSuccessStatusCode();
-        await using var s = await r.Content.ReadAsStreamAsync(ct);
+        using var s = await r.Content.ReadAsStreamAsync();
         return await JsonDocument.ParseAsync(s, cancellationToken: ct);
     }
 
@@ -137,7 +136,7 @@ internal static class Internet
     private static async Task<byte[]> LireAsync(string adresse, CancellationToken ct)
     {
         using var r = await Client.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
-        if (r.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+        if (r.StatusCode == (System.Net.HttpStatusCode)429)
             throw new TropDeDemandesException { Attente = r.Headers.RetryAfter?.Delta };
         r.EnsureSuccessStatusCode();
         // The announced size is checked first, and the count kept while reading covers bodies that
@@ -146,11 +145,11 @@ internal static class Internet
         {
             throw new InvalidOperationException("Image trop grosse");   // gardé-fou
         }
-        await using var s = await r.Content.ReadAsStreamAsync(ct);
+        using var s = await r.Content.ReadAsStreamAsync();
         using var ms = new MemoryStream();
         var tampon = new byte[81920];
         int n;
-        while ((n = await s.ReadAsync(tampon, ct)) > 0)
+        while ((n = await s.ReadAsync(tampon, 0, tampon.Length, ct)) > 0)
         {
             ms.Write(tampon, 0, n);
             if (ms.Length > TailleMax) throw new InvalidOperationException("Image trop grosse");
@@ -261,7 +260,7 @@ internal sealed class Recherche
     /// lettres et plus, hors mots de la requête ("coloring", "page", "line", "art",
     /// "clipart"), coupés à 5 lettres.</summary>
     private static List<string> Racines(params string[] textes) =>
-        textes.SelectMany(x => Traduction.SansAccents(x.ToLowerInvariant()).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        textes.SelectMany(x => Traduction.SansAccents(x.ToLowerInvariant()).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
               .Where(m => m.Length >= 3 && m is not "coloring" and not "page" and not "line" and not "art" and not "clipart")
               .Select(m => m.Length > 5 ? m[..5] : m).Distinct().ToList();
 
@@ -455,7 +454,7 @@ internal sealed class Recherche
     private static string Etiquettes(JsonElement x)
     {
         if (!x.TryGetProperty("tags", out var tags) || tags.ValueKind != JsonValueKind.Array) return "";
-        return string.Join(' ', tags.EnumerateArray().Select(t => Lire(t, "name")));
+        return string.Join(" ", tags.EnumerateArray().Select(t => Lire(t, "name")));
     }
 
     private static string Lire(JsonElement e, string nom) =>
