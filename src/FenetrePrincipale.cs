@@ -31,10 +31,11 @@ internal sealed class FenetrePrincipale : Form
         haut.Controls.AddRange(new Control[] { mot, chercher, etat });
         var bas = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(6) };
         bas.Controls.AddRange(new Control[] { credits, lienOrigine, lienLicence, imprimer });
-        var partage = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 560 };
+        var partage = new SplitContainer { Dock = DockStyle.Fill };
         partage.Panel1.Controls.AddRange(new Control[] { vignettes, plus });
         partage.Panel2.Controls.AddRange(new Control[] { apercu, bas });
         Controls.AddRange(new Control[] { partage, haut });
+        partage.SplitterDistance = 560;
         chercher.Click += async (_, _) => await ChercherAsync();
         plus.Click += async (_, _) => await SuivantsAsync();
         imprimer.Click += (_, _) => Impression.Imprimer(this, apercu.Image, choisi!.Titre);

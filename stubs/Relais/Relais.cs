@@ -247,6 +247,12 @@ internal static class Programme
     /// <summary>Un dessin au trait à la largeur demandée : contours noirs sur blanc, le titre écrit dedans.</summary>
     static byte[] Dessin(Fiche f, int largeur, bool jpeg)
     {
+        // libgdiplus n'écrit pas du texte depuis plusieurs fils à la fois sans planter
+        lock (catalogue) return DessinSeul(f, largeur, jpeg);
+    }
+
+    static byte[] DessinSeul(Fiche f, int largeur, bool jpeg)
+    {
         int hauteur = Math.Max(1, largeur * f.Hauteur / f.Largeur);
         using var image = new Bitmap(largeur, hauteur);
         using (var g = Graphics.FromImage(image))
