@@ -10,7 +10,7 @@ port=${RELAIS_PORT:-8443}
 cert=$ici/certificats
 if [ ! -f "$cert/relais.pfx" ]; then
     mkdir -p "$cert" && cd "$cert"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Relais CA" -keyout ca.key -out ca.crt 2>/dev/null
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Relais CA $(date +%s%N)" -keyout ca.key -out ca.crt 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=Relais" -keyout relais.key -out relais.csr 2>/dev/null
     echo "subjectAltName=DNS:commons.wikimedia.org,DNS:api.openverse.org,DNS:upload.wikimedia.org,DNS:thumb.wikimedia.org,DNS:live.staticflickr.com,DNS:images.rawpixel.com" > ext
     openssl x509 -req -in relais.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 3650 -extfile ext -out relais.crt 2>/dev/null
