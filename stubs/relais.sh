@@ -7,7 +7,8 @@
 set -eu
 ici=$(cd "$(dirname "$0")" && pwd)
 port=${RELAIS_PORT:-8443}
-cert=$ici/certificats
+# The CA stays in one folder for every checkout: cert-sync --user keeps only the CAs that it is last given.
+cert=${XDG_CONFIG_HOME:-$HOME/.config}/coloriage-relais
 if [ ! -f "$cert/relais.pfx" ]; then
     mkdir -p "$cert" && cd "$cert"
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Relais CA $(date +%s%N)" -keyout ca.key -out ca.crt 2>/dev/null
