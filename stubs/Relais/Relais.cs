@@ -62,6 +62,7 @@ internal static class Programme
     static X509Certificate2 certificat = null!;
     static int limite;
     static readonly Dictionary<string, Queue<DateTime>> envois = new();
+    static readonly object pinceau = new();
 
     static void Main(string[] args)
     {
@@ -83,7 +84,7 @@ internal static class Programme
         while (true)
         {
             var client = ecoute.AcceptTcpClient();
-            new Thread(() => { try { using (client) Servir(client.GetStream()); } catch (Exception) { } }) { IsBackground = true }.Start();
+            new Thread(() => { try { using (client) Servir(client.GetStream()); } catch { } }) { IsBackground = true }.Start();
         }
     }
 
@@ -92,7 +93,6 @@ internal static class Programme
         var octets = new List<byte>();
         int b;
         while ((b = s.ReadByte()) >= 0 && b != '\n') octets.Add((byte)b);
-        if (b < 0 && octets.Count == 0) throw new EndOfStreamException();
         return Encoding.ASCII.GetString(octets.ToArray()).TrimEnd('\r');
     }
 
@@ -248,7 +248,7 @@ internal static class Programme
     static byte[] Dessin(Fiche f, int largeur, bool jpeg)
     {
         // libgdiplus n'écrit pas du texte depuis plusieurs fils à la fois sans planter
-        lock (catalogue) return DessinSeul(f, largeur, jpeg);
+        lock (pinceau) return DessinSeul(f, largeur, jpeg);
     }
 
     static byte[] DessinSeul(Fiche f, int largeur, bool jpeg)
