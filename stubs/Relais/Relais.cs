@@ -24,6 +24,7 @@ internal sealed class Fiche
     public required int Largeur, Hauteur;
     public bool Commons => Lieu == "commons";
     public string Id => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(Lieu + Fichier))).ToString();
+    public string Miniature => $"https://api.openverse.org/v1/images/{Id}/thumb/";
 
     /// <summary>L'adresse de l'original : sur Commons, /x/xy/ d'après le MD5 du nom du fichier.</summary>
     public string Original()
@@ -210,7 +211,7 @@ internal static class Programme
                 id = f.Id,
                 title = f.Titre,
                 url = f.Original(),
-                thumbnail = $"https://api.openverse.org/v1/images/{f.Id}/thumb/",
+                thumbnail = f.Miniature,
                 license = f.Licence,
                 license_version = f.Version,
                 license_url = f.LienLicence,
@@ -236,7 +237,7 @@ internal static class Programme
             var original = f.Original();
             if (adresse == original) return (f, f.Largeur);
             if (f.Lieu == "flickr" && adresse == Regex.Replace(original, @"\.(jpg|png)$", "_n.$1")) return (f, 320);
-            if (adresse == $"https://api.openverse.org/v1/images/{f.Id}/thumb/") return (f, Math.Min(600, f.Largeur));
+            if (adresse == f.Miniature) return (f, Math.Min(600, f.Largeur));
             if (reduite.Success && original == "https://upload.wikimedia.org/wikipedia/commons/" + reduite.Groups[1].Value
                 && (reduite.Groups[3].Value == f.Fichier || reduite.Groups[3].Value == f.Fichier + ".png"))
                 return (f, int.Parse(reduite.Groups[2].Value));
