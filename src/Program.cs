@@ -28,9 +28,10 @@ internal static class Program
         new Thread(() =>
         {
             // Auto-reset means one Set brings up the window once, and the thread stops once the
-            // window can no longer take calls.
+            // window is disposed. A call made before its handle exists is dropped: the window is
+            // still starting and shows itself.
             while (signal.WaitOne())
-                try { fenetre.BeginInvoke(new Action(fenetre.Montrer)); } catch { break; }
+                try { fenetre.BeginInvoke(new Action(fenetre.Montrer)); } catch { if (fenetre.IsDisposed) break; }
         }) { IsBackground = true }.Start();
         Application.Run(fenetre);
     }
