@@ -346,6 +346,7 @@ internal sealed class Recherche
             }
             liste.AddRange(meilleurs.OrderBy(t => t.O).Select(t => t.R));
         }
+        catch (TropDeDemandesException) { }   // Commons surchargé : la piste reste ouverte pour le lot suivant
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { p.Fini = true; }
         return liste;
