@@ -8,9 +8,7 @@ internal static class Impression
 {
     public static void Imprimer(IWin32Window parent, Image image, string titre)
     {
-        var doc = new PrintDocument();
-        doc.DocumentName = "Coloriage Facile : " + titre;
-        using var _ = doc;
+        using var doc = new PrintDocument { DocumentName = "Coloriage Facile : " + titre };
         // Landscape is chosen only when the image is strictly wider than tall; a square image
         // prints in portrait.
         doc.DefaultPageSettings.Landscape = image.Width > image.Height;
