@@ -198,21 +198,20 @@ internal sealed class Recherche
         Texte = texte.Trim();
         Anglais = Traduction.VersAnglais(Texte);
         racines = Racines(Anglais, Texte);
-        var motEn = Anglais;
         // An empty or untranslatable word falls back to general colouring pages on both sources.
-        if (motEn.Length == 0)   // aucun mot : coloriages en général
+        if (Anglais.Length == 0)   // aucun mot : coloriages en général
         {
             pistes.Add(new Piste { Commons = true, Requete = "coloring page", Position = 0 });
             // Openverse pages start at 1 while the Commons offset starts at 0.
             pistes.Add(new Piste { Commons = false, Requete = "coloring page", Position = 1 });
             return;
         }
-        pistes.Add(new Piste { Commons = true, Requete = motEn + " coloring", Position = 0 });
-        pistes.Add(new Piste { Commons = false, Requete = motEn + " coloring page", Position = 1 });
-        pistes.Add(new Piste { Commons = true, Requete = motEn + " line art", Position = 0 });
-        pistes.Add(new Piste { Commons = false, Requete = motEn + " line art", Position = 1 });
-        pistes.Add(new Piste { Commons = true, Requete = motEn + " PSF", Position = 0 });
-        pistes.Add(new Piste { Commons = false, Requete = motEn + " clipart", Position = 1 });
+        pistes.Add(new Piste { Commons = true, Requete = Anglais + " coloring", Position = 0 });
+        pistes.Add(new Piste { Commons = false, Requete = Anglais + " coloring page", Position = 1 });
+        pistes.Add(new Piste { Commons = true, Requete = Anglais + " line art", Position = 0 });
+        pistes.Add(new Piste { Commons = false, Requete = Anglais + " line art", Position = 1 });
+        pistes.Add(new Piste { Commons = true, Requete = Anglais + " PSF", Position = 0 });
+        pistes.Add(new Piste { Commons = false, Requete = Anglais + " clipart", Position = 1 });
     }
 
     /// <summary>Interlace les pistes : 1er résultat de chaque piste, puis le 2e, … ;
