@@ -375,8 +375,8 @@ internal sealed class Recherche
                 // Tags are checked for unsuitable words as well, but only the title is checked for
                 // relevance.
                 if (!Convenable(titre + " " + Etiquettes(x)) || !Pertinent(titre)) continue;   // pas de contenu inapproprié ni hors sujet
-                var url2 = Lire(x, "url");
-                if (!Internet.AdresseSure(url2)) continue;                 // image manquante ou lien non sécurisé
+                var grande = Lire(x, "url");
+                if (!Internet.AdresseSure(grande)) continue;                 // image manquante ou lien non sécurisé
                 var mini = Lire(x, "thumbnail");
                 var lic = Lire(x, "license");
                 var versionLic = Lire(x, "license_version");
@@ -397,9 +397,9 @@ internal sealed class Recherche
                     Licence = cc,
                     LienLicence = Lire(x, "license_url"),
                     PageOrigine = Lire(x, "foreign_landing_url"),
-                    Vignette = PetiteVersion(url2, mini),
-                    VignetteSecours = Internet.AdresseSure(mini) ? mini : url2,
-                    Grande = GrandeVersion(url2, x.TryGetProperty("width", out var ow) && ow.TryGetInt32(out var wo) ? wo : 0)
+                    Vignette = PetiteVersion(grande, mini),
+                    VignetteSecours = Internet.AdresseSure(mini) ? mini : grande,
+                    Grande = GrandeVersion(grande, x.TryGetProperty("width", out var ow) && ow.TryGetInt32(out var wo) ? wo : 0)
                 });
             }
         }
