@@ -36,7 +36,7 @@ internal static class Internet
     {
         var handler = new HttpClientHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             MaxConnectionsPerServer = 6
         };
         return new HttpClient(handler)
@@ -60,7 +60,7 @@ internal static class Internet
         using var r = await Client.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
         // A 429 is raised as its own exception so callers can pause the source instead of treating
         // it as a plain failure.
-        if (r.StatusCode == (System.Net.HttpStatusCode)429) throw new TropDeDemandesException();
+        if (r.StatusCode == (HttpStatusCode)429) throw new TropDeDemandesException();
         r.EnsureSuccessStatusCode();
         using var s = await r.Content.ReadAsStreamAsync();
         return await JsonDocument.ParseAsync(s, cancellationToken: ct);
@@ -136,7 +136,7 @@ internal static class Internet
     private static async Task<byte[]> LireAsync(string adresse, CancellationToken ct)
     {
         using var r = await Client.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
-        if (r.StatusCode == (System.Net.HttpStatusCode)429)
+        if (r.StatusCode == (HttpStatusCode)429)
             throw new TropDeDemandesException { Attente = r.Headers.RetryAfter?.Delta };
         r.EnsureSuccessStatusCode();
         // The announced size is checked first, and the count kept while reading covers bodies that
